@@ -1,0 +1,210 @@
+using CLI;
+using Microsoft.Win32;
+using Octree;
+using PointStream;
+using System;
+using System.Collections.Concurrent;
+using System.Data;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using static ConverterCLI.Program;
+
+namespace ConverterCLI
+{
+    public partial class Program
+    {
+
+        /// <summary>
+        /// When a "Converter" folder exists in the working directory it is the source; otherwise
+        /// the parent directory is.
+        /// </summary>
+        static string converterSourceFile = Directory.Exists("Converter") ? "Converter" : "..";
+        static string converterProcessedDestination = Directory.Exists("Converter") ? Path.Combine("Converter","processed") : Path.Combine(".", "Converter", "processed");
+
+        /// <summary>
+        /// One shared converter for the whole process, created on first use of Program.
+        /// </summary>
+        public static CppConverter _converter = new CppConverter();
+
+        public static bool _byteyrange;
+        public static bool _jobUnderway;
+
+        public static bool sourceIsWeb;
+
+        public static void InitializeConverter() {
+            _converter.Deduplicate = true;
+
+            CLI.ConverterSettings settings = loadSettings();
+            _converter.VerboseNetwork = settings.VerboseNetwork;
+            _converter.EqualizePartitionCost = settings.EqualizePartitions;
+
+            AppDomain appDomain = AppDomain.CurrentDomain;
+            // Registers appDomainDecon to run at process exit, so this should run only once per
+            // process.
+            appDomain.ProcessExit += new EventHandler(appDomainDecon);
+        }
+
+        static void Main(string[] args) {
+
+            // After MainLogic returns, a default conversion always runs from converterSourceFile
+            // into converterProcessedDestination.
+            MainLogic(args);
+
+            sourceIsWeb = false;
+            Converter.ConverterResult conversionResult = _converter.Convert(converterSourceFile, converterProcessedDestination);
+
+            return;
+        }
+
+        /// <summary>
+        /// headerSize is never read here. Bytes are only rewritten through font when _byteyrange is
+        /// set, and the rewrite happens in place.
+        /// </summary>
+        public static void beforeByte(byte[] targets, int headerSize = 375) {
+            if (_byteyrange) {
+                for (int i = 0; i < targets.Length; i++) {
+                    targets[i] = (byte)(font(targets[i]));
+                }
+            }
+        }
+
+        public static Metadata partitionedJsonSomething(long headerSize, long byteCount, long pointSize, string sourceMetadata, string destinationMetadata, string destinationFolder, string rootDestinationFolder, string source, string destination, bool makeByteyRange) {
+            _jobUnderway = true;
+            sourceIsWeb = false;
+
+            // Data from CLI == these paths are FILES, not folders
+            string[] sourcesraw = source.Replace("\"", "").Split(';');
+
+            Console.WriteLine($"Conversion from sources ({sourcesraw.Length}):");
+            foreach (string name in sourcesraw) {
+                Console.WriteLine($"\t->{name}");
+            }
+
+            // Convert all drives sent to Unix mounts
+            for (int i = 0; i < sourcesraw.Length; i++) {
+                // Contains is used, not StartsWith, so a drive letter anywhere in the path
+                // triggers mapping. Only the first matching case among C:, D: and Z: applies. The
+                // drive prefix is replaced by a folder read from the registry, and backslashes
+                // become '/'.
+                if (sourcesraw[i].Contains("C:")) {
+                    var appPath = (RegistryKey)Registry.LocalMachine.OpenSubKey("Software\\Unix\\AppPath");
+
+                    var windowsPath = (string)appPath.OpenSubKey("WindowsFolder").GetValue("");
+
+                    string suffix = sourcesraw[i].Replace(@"C:\", "").Replace(@"\", @"/");
+
+                    sourcesraw[i] = $"{windowsPath}/{suffix}";
+                } else if (sourcesraw[i].Contains("D:")) {
+                    var appPath = (RegistryKey)Registry.LocalMachine.OpenSubKey("Software\\Unix\\AppPath");
+
+                    var dataPath = (string)appPath.OpenSubKey("DataFolder").GetValue("");
+
+                    string suffix = sourcesraw[i].Replace(@"D:\", "").Replace(@"\", @"/");
+
+                    sourcesraw[i] = $"{dataPath}/{suffix}";
+                } else if (sourcesraw[i].Contains("Z:")) {
+                    var appPath = (RegistryKey)Registry.LocalMachine.OpenSubKey("Software\\Unix\\AppPath");
+
+                    var bpePath = (string)appPath.OpenSubKey("BpeFolder").GetValue("");
+
+                    string suffix = sourcesraw[i].Replace(@"Z:\", "").Replace(@"\", @"/");
+
+                    sourcesraw[i] = $"{bpePath}/{suffix}";
+                }
+                continue;
+            }
+
+            // Root for all process destinations
+            if (!Directory.Exists(destination)) {
+                Directory.CreateDirectory(destination);
+            }
+
+            Console.WriteLine($"Conversion into folder:\n\t->{destinationFolder}");
+            Console.WriteLine($"Source Metadata: {sourceMetadata}\nDestination Metadata: {destinationMetadata}");
+            Console.WriteLine($"Header Size: {headerSize} LAZ Data size: {byteCount}");
+
+            if (!Directory.Exists(destinationFolder)) Directory.CreateDirectory(destinationFolder);
+            // destinationFolder is joined with plain concatenation here and below, so it must end
+            // with a separator.
+            if (!Directory.Exists(destinationFolder + "heatmaps")) Directory.CreateDirectory(destinationFolder + "heatmaps");
+
+            // rootDestinationFolder and everything under it is deleted before any partition is
+            // written.
+            if (Directory.Exists(rootDestinationFolder)) {
+                Directory.Delete(rootDestinationFolder, true);
+            }
+
+            for (int i = 0; i < sourcesraw.Length; i++) {
+                var sourceFile = sourcesraw[i];
+
+                // In range mode each source produces two files, header and points; otherwise it
+                // produces one "full" file.
+                for (int sectionIndex = 0; sectionIndex < (makeByteyRange ? 2 : 1); sectionIndex++) {
+
+                    var destinationFile = "partition-" + i + '-' + (!makeByteyRange ? "full" : sectionIndex == 0 ? "header" : "points") + ".laz";
+
+                    string destinationFilePath = $"{destinationFolder}{destinationFile}";
+
+                    byte[] sourceBytes = null;
+                    if (makeByteyRange) {
+                        // headerSize is updated on every pass, so the header and points sections
+                        // use different offsets. For example, headerSize 500 and byteCount 100
+                        // gives 627 on the first pass and 754 on the second.
+                        headerSize = headerSize + 227L - byteCount;
+                        // The slice end is exclusive, and the file size must fit in an int.
+                        sourceBytes = File.ReadAllBytes(sourceFile)[(int)(sectionIndex == 0 ? 0 : headerSize)..(int)(sectionIndex == 0 ? headerSize : headerSize + byteCount)];
+                        beforeByte(sourceBytes, 0);
+                    } else {
+                        sourceBytes = File.ReadAllBytes(sourceFile);
+                    }
+
+                    if (sectionIndex == 1) {
+                        // The points file starts with the destination metadata bytes, followed by
+                        // the section bytes.
+                        byte[] metadataBytes = File.ReadAllBytes(destinationMetadata);
+
+                        using (FileStream destinationStream = new FileStream(destinationFilePath, FileMode.Append, FileAccess.Write, FileShare.Write)) {
+                            destinationStream.Write(metadataBytes);
+                        }
+                    }
+
+                    if (byteCount == 0) {
+                        File.Delete(destinationFilePath);
+                    }
+
+                    // FileMode.Append adds to any existing file of the same name from an earlier
+                    // run.
+                    using (FileStream destinationStream = new FileStream(destinationFilePath, FileMode.Append, FileAccess.Write, FileShare.Write)) {
+                        destinationStream.Write(sourceBytes);
+                    }
+                    if (makeByteyRange) {
+                        using (FileStream destinationStream = new FileStream(destinationFilePath, FileMode.Open, FileAccess.Write, FileShare.Write)) {
+                            long metadataSize = new FileInfo(destinationMetadata).Length;
+
+                            string sectionDataStart = $"{1000}";
+                            string sectionDataEnd = $"{ulong.MaxValue}";
+
+                            // Overwrites ASCII text starting at byte 336 plus the metadata length,
+                            // without changing the file's length unless the write runs past its
+                            // end.
+                            destinationStream.Position = 336 + metadataSize;
+                            destinationStream.Write(Encoding.ASCII.GetBytes(sectionDataStart));
+                            destinationStream.Write(Encoding.ASCII.GetBytes(sectionDataEnd));
+                        }
+                    }
+                }
+            }
+
+            // The returned metadata comes from the first source after drive mapping, read from its
+            // LAS path.
+            Metadata result = Metadata.ReadFromLasPath(sourcesraw[0]);
+
+            System.Threading.Thread.Sleep(1000); // Await file system
+
+            return result;
+        }
+    }
+}
