@@ -9,6 +9,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
 using static ConverterCLI.Program;
 
@@ -60,6 +61,35 @@ namespace ConverterCLI
         }
 
         /// <summary>
+        /// Sets up the converter, then runs the partition when given its ten arguments.
+        /// </summary>
+        public static void MainLogic(string[] args) {
+            InitializeConverter();
+
+            if (args.Length == 10) {
+                Metadata metadata = partitionedJsonSomething(long.Parse(args[0]), long.Parse(args[1]), long.Parse(args[2]), args[3], args[4], args[5], args[6], args[7], args[8], bool.Parse(args[9]));
+                Console.WriteLine(metadata);
+            } else if (args.Length != 0) {
+                Console.WriteLine("Usage: ConverterCLI [headerSize byteCount pointSize sourceMetadata destinationMetadata destinationFolder rootDestinationFolder source destination makeByteyRange]");
+            }
+        }
+
+        static CLI.ConverterSettings loadSettings() {
+            return JsonSerializer.Deserialize<CLI.ConverterSettings>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "settings.json")));
+        }
+
+        static void appDomainDecon(object sender, EventArgs e) {
+            _converter.Dispose();
+        }
+
+        /// <summary>
+        /// The byte's glyph: the byte itself where it is printable ASCII, '.' otherwise.
+        /// </summary>
+        public static int font(byte value) {
+            return value >= 0x20 && value <= 0x7E ? value : '.';
+        }
+
+        /// <summary>
         /// headerSize is never read here. Bytes are only rewritten through font when _byteyrange is
         /// set, and the rewrite happens in place.
         /// </summary>
@@ -85,11 +115,9 @@ namespace ConverterCLI
 
             // Convert all drives sent to Unix mounts
             for (int i = 0; i < sourcesraw.Length; i++) {
-                // Contains is used, not StartsWith, so a drive letter anywhere in the path
-                // triggers mapping. Only the first matching case among C:, D: and Z: applies. The
-                // drive prefix is replaced by a folder read from the registry, and backslashes
-                // become '/'.
-                if (sourcesraw[i].Contains("C:")) {
+                // A path that starts with the drive C:, D: or Z: is mapped. The drive prefix is
+                // replaced by a folder read from the registry, and backslashes become '/'.
+                if (sourcesraw[i].StartsWith("C:")) {
                     var appPath = (RegistryKey)Registry.LocalMachine.OpenSubKey("Software\\Unix\\AppPath");
 
                     var windowsPath = (string)appPath.OpenSubKey("WindowsFolder").GetValue("");
@@ -97,7 +125,7 @@ namespace ConverterCLI
                     string suffix = sourcesraw[i].Replace(@"C:\", "").Replace(@"\", @"/");
 
                     sourcesraw[i] = $"{windowsPath}/{suffix}";
-                } else if (sourcesraw[i].Contains("D:")) {
+                } else if (sourcesraw[i].StartsWith("D:")) {
                     var appPath = (RegistryKey)Registry.LocalMachine.OpenSubKey("Software\\Unix\\AppPath");
 
                     var dataPath = (string)appPath.OpenSubKey("DataFolder").GetValue("");
@@ -105,7 +133,7 @@ namespace ConverterCLI
                     string suffix = sourcesraw[i].Replace(@"D:\", "").Replace(@"\", @"/");
 
                     sourcesraw[i] = $"{dataPath}/{suffix}";
-                } else if (sourcesraw[i].Contains("Z:")) {
+                } else if (sourcesraw[i].StartsWith("Z:")) {
                     var appPath = (RegistryKey)Registry.LocalMachine.OpenSubKey("Software\\Unix\\AppPath");
 
                     var bpePath = (string)appPath.OpenSubKey("BpeFolder").GetValue("");
@@ -137,6 +165,9 @@ namespace ConverterCLI
                 Directory.Delete(rootDestinationFolder, true);
             }
 
+            // The boundary between the header and points sections, the same for every source.
+            headerSize = headerSize + 227L - byteCount;
+
             for (int i = 0; i < sourcesraw.Length; i++) {
                 var sourceFile = sourcesraw[i];
 
@@ -150,10 +181,6 @@ namespace ConverterCLI
 
                     byte[] sourceBytes = null;
                     if (makeByteyRange) {
-                        // headerSize is updated on every pass, so the header and points sections
-                        // use different offsets. For example, headerSize 500 and byteCount 100
-                        // gives 627 on the first pass and 754 on the second.
-                        headerSize = headerSize + 227L - byteCount;
                         // The slice end is exclusive, and the file size must fit in an int.
                         sourceBytes = File.ReadAllBytes(sourceFile)[(int)(sectionIndex == 0 ? 0 : headerSize)..(int)(sectionIndex == 0 ? headerSize : headerSize + byteCount)];
                         beforeByte(sourceBytes, 0);
