@@ -63,10 +63,10 @@ uint32_t cpp_FileGetPointAttributes(const char* path) {
     int format = header[104] & 0x3F;
     auto in = [format](std::initializer_list<int> formats) { return std::find(formats.begin(), formats.end(), format) != formats.end(); };
     uint32_t attributes = 1; // Position
-    if (format == 1 || (format >= 3 && format <= 10)) attributes |= 2; // GpsTime
-    if (in({2, 3, 5, 7, 8, 10})) attributes |= 4;                       // Rgb
-    if (in({8, 10})) attributes |= 8;                                   // Nir
-    if (in({4, 5, 9, 10})) attributes |= 16;                            // Waveform
+    if (in({1, 3, 4, 5, 6, 7, 8, 9, 10})) attributes |= 2; // GpsTime
+    if (in({2, 3, 5, 7, 8, 10})) attributes |= 4;          // Rgb
+    if (in({8, 10})) attributes |= 8;                      // Nir
+    if (in({4, 5, 9, 10})) attributes |= 16;               // Waveform
     return attributes;
 }
 
