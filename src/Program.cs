@@ -118,25 +118,28 @@ namespace ConverterCLI
                 // A path that starts with the drive C:, D: or Z: is mapped. The drive prefix is
                 // replaced by a folder read from the registry, and backslashes become '/'.
                 if (sourcesraw[i].StartsWith("C:")) {
-                    var appPath = (RegistryKey)Registry.LocalMachine.OpenSubKey("Software\\Unix\\AppPath");
+                    using var appPath = (RegistryKey)Registry.LocalMachine.OpenSubKey("Software\\Unix\\AppPath");
 
-                    var windowsPath = (string)appPath.OpenSubKey("WindowsFolder").GetValue("");
+                    using var windowsFolder = appPath.OpenSubKey("WindowsFolder");
+                    var windowsPath = (string)windowsFolder.GetValue("");
 
                     string suffix = sourcesraw[i].Replace(@"C:\", "").Replace(@"\", @"/");
 
                     sourcesraw[i] = $"{windowsPath}/{suffix}";
                 } else if (sourcesraw[i].StartsWith("D:")) {
-                    var appPath = (RegistryKey)Registry.LocalMachine.OpenSubKey("Software\\Unix\\AppPath");
+                    using var appPath = (RegistryKey)Registry.LocalMachine.OpenSubKey("Software\\Unix\\AppPath");
 
-                    var dataPath = (string)appPath.OpenSubKey("DataFolder").GetValue("");
+                    using var dataFolder = appPath.OpenSubKey("DataFolder");
+                    var dataPath = (string)dataFolder.GetValue("");
 
                     string suffix = sourcesraw[i].Replace(@"D:\", "").Replace(@"\", @"/");
 
                     sourcesraw[i] = $"{dataPath}/{suffix}";
                 } else if (sourcesraw[i].StartsWith("Z:")) {
-                    var appPath = (RegistryKey)Registry.LocalMachine.OpenSubKey("Software\\Unix\\AppPath");
+                    using var appPath = (RegistryKey)Registry.LocalMachine.OpenSubKey("Software\\Unix\\AppPath");
 
-                    var bpePath = (string)appPath.OpenSubKey("BpeFolder").GetValue("");
+                    using var bpeFolder = appPath.OpenSubKey("BpeFolder");
+                    var bpePath = (string)bpeFolder.GetValue("");
 
                     string suffix = sourcesraw[i].Replace(@"Z:\", "").Replace(@"\", @"/");
 
@@ -214,10 +217,10 @@ namespace ConverterCLI
                             string sectionDataStart = $"{1000}";
                             string sectionDataEnd = $"{ulong.MaxValue}";
 
-                            // Overwrites ASCII text starting at byte 336 plus the metadata length,
-                            // without changing the file's length unless the write runs past its
-                            // end.
-                            destinationStream.Position = 336 + metadataSize;
+                            // Overwrites ASCII text starting at byte 336, plus the metadata length
+                            // in the points file that starts with it, without changing the file's
+                            // length unless the write runs past its end.
+                            destinationStream.Position = 336 + (sectionIndex == 1 ? metadataSize : 0);
                             destinationStream.Write(Encoding.ASCII.GetBytes(sectionDataStart));
                             destinationStream.Write(Encoding.ASCII.GetBytes(sectionDataEnd));
                         }

@@ -116,7 +116,8 @@ namespace ConverterCLI.Tests
 
             RunMainLogic("100", "50", "20", "source.json", metadata, output, Path.Combine(dir, "root"), string.Join(';', sources), Path.Combine(dir, "dest"), "true");
 
-            // The boundary is headerSize + 227 - byteCount = 277; the text goes at 336 + 8.
+            // The boundary is headerSize + 227 - byteCount = 277; the text goes at 336 in the header
+            // file and at 336 + 8 in the points file.
             for (int i = 0; i < sources.Length; i++) {
                 byte[] source = File.ReadAllBytes(sources[i]);
                 byte[] header = File.ReadAllBytes($"{output}partition-{i}-header.laz");
@@ -125,7 +126,7 @@ namespace ConverterCLI.Tests
                 Assert.Equal("METADATA", Encoding.ASCII.GetString(points[..8]));
                 Assert.Equal(source[277..327], points[8..58]);
                 Assert.Equal($"1000{ulong.MaxValue}", Encoding.ASCII.GetString(points[344..]));
-                Assert.Equal($"1000{ulong.MaxValue}", Encoding.ASCII.GetString(header[344..]));
+                Assert.Equal($"1000{ulong.MaxValue}", Encoding.ASCII.GetString(header[336..]));
             }
         }
 
