@@ -67,7 +67,7 @@ namespace ConverterCLI
             InitializeConverter();
 
             if (args.Length == 10) {
-                Metadata metadata = partitionedJsonSomething(long.Parse(args[0]), long.Parse(args[1]), long.Parse(args[2]), args[3], args[4], args[5], args[6], args[7], args[8], bool.Parse(args[9]));
+                Metadata metadata = partitionSources(long.Parse(args[0]), long.Parse(args[1]), long.Parse(args[2]), args[3], args[4], args[5], args[6], args[7], args[8], bool.Parse(args[9]));
                 Console.WriteLine(metadata);
             } else if (args.Length != 0) {
                 Console.WriteLine("Usage: ConverterCLI [headerSize byteCount pointSize sourceMetadata destinationMetadata destinationFolder rootDestinationFolder source destination makeByteyRange]");
@@ -101,7 +101,7 @@ namespace ConverterCLI
             }
         }
 
-        public static Metadata partitionedJsonSomething(long headerSize, long byteCount, long pointSize, string sourceMetadata, string destinationMetadata, string destinationFolder, string rootDestinationFolder, string source, string destination, bool makeByteyRange) {
+        public static Metadata partitionSources(long headerSize, long byteCount, long pointSize, string sourceMetadata, string destinationMetadata, string destinationFolder, string rootDestinationFolder, string source, string destination, bool makeByteyRange) {
             _jobUnderway = true;
             sourceIsWeb = false;
 
