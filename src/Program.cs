@@ -11,7 +11,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
-using static ConverterCLI.Program;
 
 namespace ConverterCLI
 {
@@ -55,9 +54,7 @@ namespace ConverterCLI
             MainLogic(args);
 
             sourceIsWeb = false;
-            Converter.ConverterResult conversionResult = _converter.Convert(converterSourceFile, converterProcessedDestination);
-
-            return;
+            _converter.Convert(converterSourceFile, converterProcessedDestination);
         }
 
         /// <summary>
@@ -145,7 +142,6 @@ namespace ConverterCLI
 
                     sourcesraw[i] = $"{bpePath}/{suffix}";
                 }
-                continue;
             }
 
             // Root for all process destinations
